@@ -1,0 +1,163 @@
+using Microsoft.Win32.SafeHandles;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Text;
+
+namespace FreeExeLock.Core;
+
+internal static class NativeFileSecurity
+{
+    private const uint ReadControl = 0x20000, WriteDac = 0x40000,
+        ReadAttributes = 0x80, DaclInformation = 4,
+        ProtectedDacl = 0x80000000, UnprotectedDacl = 0x20000000;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
+    private static extern SafeFileHandle CreateFileW(string name, uint access, uint share, nint security,
+        uint disposition, uint flags, nint template);
+
+    [DllImport("kernel32.dll", SetLastError=true)]
+    private static extern bool GetFileInformationByHandle(SafeFileHandle h,
+        out FileInformation information);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
+    private static extern uint GetFinalPathNameByHandleW(SafeFileHandle h, StringBuilder path, uint length, uint flags);
+
+    [DllImport("advapi32.dll")]
+    private static extern uint GetSecurityInfo(SafeFileHandle h, uint type, uint flags,
+        out nint owner, out nint group, out nint dacl, out nint sacl, out nint descriptor);
+
+    [DllImport("advapi32.dll")]
+    private static extern uint SetSecurityInfo(SafeFileHandle h, uint type, uint flags,
+        nint owner, nint group, nint dacl, nint sacl);
+
+    [DllImport("advapi32.dll")]
+    private static extern uint GetSecurityDescriptorLength(nint descriptor);
+
+    [DllImport("kernel32.dll")]
+    private static extern nint LocalFree(nint memory);
+
+    [DllImport("kernel32.dll", SetLastError=true)]
+    private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int processId);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
+    private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, uint flags,
+        StringBuilder name, ref uint length);
+
+    internal sealed record Identity(uint Volume, ulong Index, uint Links, long Length);
+
+    internal static SafeFileHandle Open(string path, bool writableAcl)
+    {
+        var access = ReadAttributes | ReadControl | (writableAcl ? WriteDac : 0);
+        // Shares read access only, opens an existing file and uses backup semantics; a failure
+        // throws the Win32 error captured before the handle is disposed.
+        var h = CreateFileW(path, access, 1, 0, 3, 0x00200000, 0);
+        if (h.IsInvalid)
+        {
+            var error = Marshal.GetLastWin32Error();
+            h.Dispose();
+            throw new Win32Exception(error);
+        }
+        // The resolved path must match the requested full path exactly, ignoring case, so a link,
+        // junction or renamed parent aborts before any ACL is read or written.
+        try
+        {
+            var buffer = new StringBuilder(32768);
+            var length32 = GetFinalPathNameByHandleW(h, buffer, (uint)buffer.Capacity, 0);
+            // A return at or above capacity means the buffer was too small, so the path is
+            // rejected rather than truncated.
+            if (length32 == 0 || length32 >= buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
+            var final = buffer.ToString();
+            // Strips the extended-length prefix so the result compares against Path.GetFullPath
+            // output.
+            if (final.StartsWith(@"\\?\", StringComparison.Ordinal)) final = final[4..];
+            if (!string.Equals(Path.GetFullPath(path), final, StringComparison.OrdinalIgnoreCase))
+                throw new LockerException("The executable path changed or resolves through a link. No permissions were changed.");
+        }
+        catch { h.Dispose(); throw; }
+        return h;
+    }
+
+    internal static Identity GetIdentity(SafeFileHandle h)
+    {
+        if (!GetFileInformationByHandle(h, out var i))
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        // Rejects directories and reparse points by attribute, so the identity always describes a
+        // plain file.
+        if ((i.Attributes & 0x410u) != 0) throw new LockerException("Select a regular executable file, not a folder or link.");
+        // Volume serial, 64-bit file index, link count and size together tell whether the file at
+        // a path is still the same one.
+        return new Identity(i.Volume, ((ulong)i.IndexHigh << 32) | i.IndexLow, i.Links,
+            checked((long)(((ulong)i.SizeHigh << 32) | i.SizeLow)));
+    }
+
+    /// <summary>
+    /// Returns only the access section as SDDL, so owner, group and SACL are never saved or
+    /// restored.
+    /// </summary>
+    internal static string GetDacl(SafeFileHandle h)
+    {
+        var error = GetSecurityInfo(h, 1, DaclInformation, out _, out _, out _, out _, out var sd);
+        if (error != 0) throw new Win32Exception((int)error);
+        try
+        {
+            // The descriptor is self-relative, so its reported length covers everything that must
+            // be copied before LocalFree.
+            var raw = new byte[(int)GetSecurityDescriptorLength(sd)];
+            Marshal.Copy(sd, raw, 0, raw.Length);
+            var descriptor = new RawSecurityDescriptor(raw, 0);
+            if (descriptor.DiscretionaryAcl is null)
+                throw new LockerException("Executables with an unrestricted DACL are not supported in this version.");
+            return descriptor.GetSddlForm(AccessControlSections.Access);
+        }
+        finally { LocalFree(sd); }
+    }
+
+    internal static void SetDacl(SafeFileHandle h, string sddl)
+    {
+        var descriptor = new RawSecurityDescriptor(sddl);
+        if (descriptor.DiscretionaryAcl is null) throw new LockerException("The saved permissions are invalid.");
+        var raw = new byte[descriptor.DiscretionaryAcl.BinaryLength];
+        descriptor.DiscretionaryAcl.GetBinaryForm(raw, 0);
+        // Pinned so the ACL bytes cannot move while native code reads them.
+        var pinned = GCHandle.Alloc(raw, GCHandleType.Pinned);
+        try
+        {
+            // Carries the saved protected flag back, so inheritance from the parent folder is
+            // blocked or allowed as it was when saved.
+            var protection = (uint)(DaclInformation |
+                ((descriptor.ControlFlags & ControlFlags.DiscretionaryAclProtected) != 0
+                    ? ProtectedDacl : UnprotectedDacl));
+            var error = SetSecurityInfo(h, 1, protection, 0, 0, pinned.AddrOfPinnedObject(), 0);
+            if (error != 0) throw new Win32Exception((int)error);
+        }
+        finally { pinned.Free(); }
+    }
+
+    /// <summary>
+    /// Processes that cannot be opened with limited query rights are skipped, so a match in them is
+    /// never seen; path must already be a full path.
+    /// </summary>
+    internal static bool IsRunning(string path)
+    {
+        foreach (var process in Process.GetProcesses())
+        using (process)
+        using (var handle = OpenProcess(0x1000, false, process.Id))
+        {
+            if (handle.IsInvalid) continue;
+            var n = new StringBuilder(32768);
+            uint length = (uint)n.Capacity;
+            if (QueryFullProcessImageNameW(handle, 0, n, ref length) &&
+                string.Equals(Path.GetFullPath(n.ToString()), path, StringComparison.OrdinalIgnoreCase)) return true;
+        }
+        return false;
+    }
+
+    private struct FileInformation
+    {
+        public uint Attributes;
+        public System.Runtime.InteropServices.ComTypes.FILETIME Creation, Access, Write;
+        public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
+    }
+}
