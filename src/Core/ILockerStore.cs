@@ -24,3 +24,13 @@ public interface ILockerSession : IDisposable
 }
 
 public enum ProtectionState { Locked, Unlocked, Missing, Changed, Unavailable }
+
+public sealed record ProtectedExe(Guid Id, string FilePath, string DisplayName, long Bytes, DateTimeOffset LockedAt, string Sha256);
+public sealed record ProtectionStatus(ProtectionState State, string Description);
+public sealed record RestoreResult(bool ContentUnchanged, string Message);
+public sealed class LockerException : Exception
+{
+    public LockerException(string message) : base(message) { }
+    public LockerException(string message, Exception inner) : base(message, inner) { }
+}
+internal enum RestorePhase { PendingLock, Locked, PendingUnlock }

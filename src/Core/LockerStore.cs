@@ -94,6 +94,6 @@ public sealed class LockerStore : ILockerStore
     /// Every ancestor up to the root is checked, since a reparse point anywhere on the path could
     /// redirect the vault.
     /// </summary>
-    internal static void EnsureNoLinks(string fullPath, bool missingAllowed) { string? current = Path.GetFullPath(fullPath); while (!string.IsNullOrEmpty(current)) { try { if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new LockerException("Symbolic links, junctions and other reparse points are not supported."); } catch (FileNotFoundException) when (missingAllowed) { } catch (DirectoryNotFoundException) when (missingAllowed) { } var parent = Path.GetDirectoryName(current); if (string.IsNullOrEmpty(parent) || parent == current) break; current = parent; } }
+    internal static void EnsureNoLinks(string fullPath, bool allowMissingLeaf = false) { string? current = Path.GetFullPath(fullPath); while (!string.IsNullOrEmpty(current)) { try { if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new LockerException("Symbolic links, junctions and other reparse points are not supported."); } catch (FileNotFoundException) when (allowMissingLeaf) { } catch (DirectoryNotFoundException) when (allowMissingLeaf) { } var parent = Path.GetDirectoryName(current); if (string.IsNullOrEmpty(parent) || parent == current) break; current = parent; } }
     internal static readonly System.Text.Json.JsonSerializerOptions Json = new() { WriteIndented = false };
 }

@@ -47,9 +47,9 @@ internal static class NativeFileSecurity
 
     internal sealed record Identity(uint Volume, ulong Index, uint Links, long Length);
 
-    internal static SafeFileHandle Open(string path, bool writableAcl)
+    internal static SafeFileHandle Open(string path, bool write)
     {
-        var access = ReadAttributes | ReadControl | (writableAcl ? WriteDac : 0);
+        var access = ReadAttributes | ReadControl | (write ? WriteDac : 0);
         // Shares read access only, opens an existing file and uses backup semantics; a failure
         // throws the Win32 error captured before the handle is disposed.
         var h = CreateFileW(path, access, 1, 0, 3, 0x00200000, 0);
