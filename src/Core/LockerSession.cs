@@ -67,6 +67,55 @@ sealed class LockerSession : ILockerSession
     public IReadOnlyList<ProtectedExe> Items { get { lock (sync) { Alive(); return data.Entries.Select(Public).ToArray(); } } }
     private static ProtectedExe Public(VaultEntry e) => new(e.Id, e.Path, e.Name, e.Length, e.LockedAt, e.Hash);
 
+    public ProtectedExe Protect(string path)
+    {
+        lock (sync)
+        {
+            Alive();
+            try
+            {
+                var target = ValidateTarget(path);
+                if (data.Entries.Any(e => string.Equals(e.Path, target, StringComparison.OrdinalIgnoreCase))) throw new LockerException("This executable is already in the protected list.");
+                if (NativeFileSecurity.IsRunning(target)) throw new LockerException("This executable is running. Close it first, then try again. No permissions were changed.");
+                using var handle = NativeFileSecurity.Open(target, write: true);
+                var identity = NativeFileSecurity.GetIdentity(handle);
+                if (identity.Links != 1) throw new LockerException("This executable has multiple hard links, so it cannot be locked safely. No permissions were changed.");
+                if (data.Entries.Any(e => SameIdentity(e, identity))) throw new LockerException("This executable is already in the protected list.");
+                var hash = Hash(target, requirePe: true);
+                var originalDacl = NativeFileSecurity.GetDacl(handle);
+                var locked = new RawSecurityDescriptor(originalDacl);
+                locked.DiscretionaryAcl!.InsertAce(0, new CommonAce(AceFlags.None, AceQualifier.AccessDenied, (int)FileSystemRights.ExecuteFile, new SecurityIdentifier(WellKnownSidType.WorldSid, null), false, null));
+                var entry = new VaultEntry
+                {
+                    Id = Guid.NewGuid(), Path = target, Name = Path.GetFileName(target), Length = identity.Length, Volume = identity.Volume, FileIndex = identity.Index, Hash = hash,
+                    OriginalDacl = originalDacl, LockedDacl = locked.GetSddlForm(AccessControlSections.Access), LockedAt = DateTimeOffset.UtcNow, Phase = nameof(RestorePhase.PendingLock)
+                };
+                data.Entries.Add(entry);
+                try
+                {
+                    Save();
+                    NativeFileSecurity.SetDacl(handle, entry.LockedDacl);
+                    entry.LockedDacl = NativeFileSecurity.GetDacl(handle);
+                    entry.Phase = nameof(RestorePhase.Locked);
+                    Save();
+                    return Public(entry);
+                }
+                catch
+                {
+                    if (NativeFileSecurity.GetDacl(handle) != originalDacl) NativeFileSecurity.SetDacl(handle, originalDacl);
+                    data.Entries.Remove(entry);
+                    try { Save(); } catch { }
+                    throw;
+                }
+            }
+            catch (LockerException) { throw; }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+            { throw new LockerException("The executable no longer exists at this location. No permissions were changed.", ex); }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or Win32Exception or ArgumentException)
+            { throw new LockerException("The executable could not be locked. No permissions were changed. Check its location and Windows permissions.", ex); }
+        }
+    }
+
     public RestoreResult Restore(Guid id, string password, string? movedPath = null)
     {
         lock (sync)
@@ -121,6 +170,28 @@ sealed class LockerSession : ILockerSession
             { throw new LockerException("The executable moved or no longer exists at this location. Use Locate EXE to select the same original file. Its encrypted recovery record has been retained.", ex); }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or Win32Exception or ArgumentException)
             { throw new LockerException("The executable could not be restored. The encrypted recovery record has been retained. Check its location and Windows permissions.", ex); }
+        }
+    }
+    public ProtectionStatus Inspect(Guid id)
+    {
+        lock (sync)
+        {
+            Alive();
+            var entry = Find(id);
+            try
+            {
+                using var handle = NativeFileSecurity.Open(ValidateTarget(entry.Path, forRestore: true), write: false);
+                var identity = NativeFileSecurity.GetIdentity(handle);
+                if (!SameIdentity(entry, identity) || identity.Links != 1) return new(ProtectionState.Changed, "A different file, or one with multiple hard links, is now at this location. Its recovery record is retained.");
+                var currentDacl = NativeFileSecurity.GetDacl(handle);
+                if (currentDacl == entry.LockedDacl) return new(ProtectionState.Locked, "Locked. Windows denies running this EXE for every account.");
+                if (MatchesRestoredDacl(currentDacl, entry.OriginalDacl)) return new(ProtectionState.Unlocked, "Not locked. The original permissions are in place; unlock it to remove its record.");
+                return new(ProtectionState.Changed, "Permissions were changed by another application or administrator. Free EXE Lock will not overwrite them.");
+            }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+            { return new(ProtectionState.Missing, "The executable moved or no longer exists at this location. Use Locate & unlock to select the same original file."); }
+            catch (Exception ex) when (ex is LockerException or UnauthorizedAccessException or IOException or Win32Exception)
+            { return new(ProtectionState.Unavailable, "The protection could not be checked. " + ex.Message); }
         }
     }
     private static bool ContentUnchanged(string path, string originalHash) { try { return Hash(path, requirePe: false) == originalHash; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; } }
