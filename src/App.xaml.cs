@@ -29,7 +29,11 @@ public partial class App : Application
         if (e.Args.Contains("--uninstall-check"))
         {
             var approved = true;
-            foreach (var profile in RegisteredProfiles().Append(Path.GetFullPath(dataDirectory)).Distinct(StringComparer.OrdinalIgnoreCase))
+            // The data folder is checked only when it holds a vault: a folder that never had a
+            // password has no locked EXE. Registered profiles are always checked.
+            var profiles = RegisteredProfiles().ToList();
+            if (new LockerStore(dataDirectory) is { IsInitialized: true } dataStore) profiles.Add(dataStore.DataDirectory);
+            foreach (var profile in profiles.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var window = new MainWindow(new LockerStore(profile), brand, uninstallCheck: true);
                 window.ShowDialog();
