@@ -45,6 +45,9 @@ internal static class NativeFileSecurity
     private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, uint flags,
         StringBuilder name, ref uint length);
 
+    [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
+    private static extern int WNetGetConnectionW(string localName, StringBuilder remoteName, ref int length);
+
     internal sealed record Identity(uint Volume, ulong Index, uint Links, long Length);
 
     internal static SafeFileHandle Open(string path, bool write)
@@ -69,10 +72,15 @@ internal static class NativeFileSecurity
             // rejected rather than truncated.
             if (length32 == 0 || length32 >= buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
             var final = buffer.ToString();
-            // Strips the extended-length prefix so the result compares against Path.GetFullPath
-            // output.
-            if (final.StartsWith(@"\\?\", StringComparison.Ordinal)) final = final[4..];
-            if (!string.Equals(Path.GetFullPath(path), final, StringComparison.OrdinalIgnoreCase))
+            // Strips the extended-length prefix, turning "\\?\UNC\" back into "\\", so the result
+            // compares against Path.GetFullPath output.
+            if (final.StartsWith(@"\\?\UNC\", StringComparison.Ordinal)) final = @"\" + final[7..];
+            else if (final.StartsWith(@"\\?\", StringComparison.Ordinal)) final = final[4..];
+            // Windows reports a file on a mapped network drive under its share, so the drive letter
+            // is replaced by the share it is mapped to.
+            var full = Path.GetFullPath(path); var share = new StringBuilder(32768); var size = share.Capacity;
+            if (full.Length > 2 && full[1] == ':' && WNetGetConnectionW(full[..2], share, ref size) == 0) full = share + full[2..];
+            if (!string.Equals(full, final, StringComparison.OrdinalIgnoreCase))
                 throw new LockerException("The executable path changed or resolves through a link. No permissions were changed.");
         }
         catch { h.Dispose(); throw; }
