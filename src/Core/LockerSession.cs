@@ -13,7 +13,7 @@ sealed class LockerSession : ILockerSession
     private static readonly byte[] AssociatedData = System.Text.Encoding.UTF8.GetBytes("FreeExeLock|NTFS-vault|1|PBKDF2-SHA256-600000|AES256-GCM");
     private readonly LockerStore store;
     private readonly FileStream guard;
-    private string VaultPath => Path.Combine(store.DataDirectory, "protected-executables.vault");
+    private string VaultPath => Path.Combine(store.DataDirectory, LockerStore.VaultName);
     private readonly object sync = new();
     private readonly string sid = WindowsIdentity.GetCurrent().User!.Value;
     private byte[] key = [];
@@ -62,7 +62,7 @@ sealed class LockerSession : ILockerSession
         catch { Dispose(); throw; }
     }
 
-    private static byte[] Derive(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 600_000, HashAlgorithmName.SHA256, 32);
+    private static byte[] Derive(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, LockerStore.Iterations, HashAlgorithmName.SHA256, 32);
 
     public IReadOnlyList<ProtectedExe> Items { get { lock (sync) { Alive(); return data.Entries.Select(Public).ToArray(); } } }
     private static ProtectedExe Public(VaultEntry e) => new(e.Id, e.Path, e.Name, e.Length, e.LockedAt, e.Hash);
@@ -374,7 +374,7 @@ sealed class LockerSession : ILockerSession
     }
     private static void ValidateEnvelope(VaultEnvelope e)
     {
-        if (e.Version != 1 || e.Iterations != 600000 || string.IsNullOrEmpty(e.Salt) || string.IsNullOrEmpty(e.Nonce) || string.IsNullOrEmpty(e.Tag) ||
+        if (e.Version != 1 || e.Iterations != LockerStore.Iterations || string.IsNullOrEmpty(e.Salt) || string.IsNullOrEmpty(e.Nonce) || string.IsNullOrEmpty(e.Tag) ||
             string.IsNullOrEmpty(e.Ciphertext) || Convert.FromBase64String(e.Salt).Length != 32 || Convert.FromBase64String(e.Nonce).Length != 12 || Convert.FromBase64String(e.Tag).Length != 16)
             throw new LockerException("The vault format is invalid or unsupported. No file permissions were changed.");
     }
@@ -394,7 +394,7 @@ sealed class LockerSession : ILockerSession
     private sealed class VaultEnvelope
     {
         public int Version { get; set; } = 1;
-        public int Iterations { get; set; } = 600_000;
+        public int Iterations { get; set; } = LockerStore.Iterations;
         public string Salt { get; set; } = "";
         public string Nonce { get; set; } = "";
         public string Ciphertext { get; set; } = "";
