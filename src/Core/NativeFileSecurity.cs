@@ -67,10 +67,10 @@ internal static class NativeFileSecurity
         try
         {
             var buffer = new StringBuilder(32768);
-            var length32 = GetFinalPathNameByHandleW(h, buffer, (uint)buffer.Capacity, 0);
+            var length = GetFinalPathNameByHandleW(h, buffer, (uint)buffer.Capacity, 0);
             // A return at or above capacity means the buffer was too small, so the path is
             // rejected rather than truncated.
-            if (length32 == 0 || length32 >= buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (length == 0 || length >= buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
             var final = buffer.ToString();
             // Strips the extended-length prefix, turning "\\?\UNC\" back into "\\", so the result
             // compares against Path.GetFullPath output.
@@ -89,15 +89,15 @@ internal static class NativeFileSecurity
 
     internal static Identity GetIdentity(SafeFileHandle h)
     {
-        if (!GetFileInformationByHandle(h, out var i))
+        if (!GetFileInformationByHandle(h, out var information))
             throw new Win32Exception(Marshal.GetLastWin32Error());
         // Rejects directories and reparse points by attribute, so the identity always describes a
         // plain file.
-        if ((i.Attributes & 0x410u) != 0) throw new LockerException("Select a regular executable file, not a folder or link.");
+        if ((information.Attributes & 0x410u) != 0) throw new LockerException("Select a regular executable file, not a folder or link.");
         // Volume serial, 64-bit file index, link count and size together tell whether the file at
         // a path is still the same one.
-        return new Identity(i.Volume, ((ulong)i.IndexHigh << 32) | i.IndexLow, i.Links,
-            checked((long)(((ulong)i.SizeHigh << 32) | i.SizeLow)));
+        return new Identity(information.Volume, ((ulong)information.IndexHigh << 32) | information.IndexLow, information.Links,
+            checked((long)(((ulong)information.SizeHigh << 32) | information.SizeLow)));
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ internal static class NativeFileSecurity
         {
             // Carries the saved protected flag back, so inheritance from the parent folder is
             // blocked or allowed as it was when saved.
-            var protection = (uint)(DaclInformation |
+            var protection = DaclInformation |
                 ((descriptor.ControlFlags & ControlFlags.DiscretionaryAclProtected) != 0
-                    ? ProtectedDacl : UnprotectedDacl));
+                    ? ProtectedDacl : UnprotectedDacl);
             var error = SetSecurityInfo(h, 1, protection, 0, 0, pinned.AddrOfPinnedObject(), 0);
             if (error != 0) throw new Win32Exception((int)error);
         }
@@ -154,10 +154,10 @@ internal static class NativeFileSecurity
         using (var handle = OpenProcess(0x1000, false, process.Id))
         {
             if (handle.IsInvalid) continue;
-            var n = new StringBuilder(32768);
-            uint length = (uint)n.Capacity;
-            if (QueryFullProcessImageNameW(handle, 0, n, ref length) &&
-                string.Equals(Path.GetFullPath(n.ToString()), path, StringComparison.OrdinalIgnoreCase)) return true;
+            var name = new StringBuilder(32768);
+            uint length = (uint)name.Capacity;
+            if (QueryFullProcessImageNameW(handle, 0, name, ref length) &&
+                string.Equals(Path.GetFullPath(name.ToString()), path, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
     }
