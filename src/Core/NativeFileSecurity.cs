@@ -53,8 +53,8 @@ internal static class NativeFileSecurity
     internal static SafeFileHandle Open(string path, bool write)
     {
         var access = ReadAttributes | ReadControl | (write ? WriteDac : 0);
-        // Shares read access only, opens an existing file and uses backup semantics; a failure
-        // throws the Win32 error captured before the handle is disposed.
+        // Shares read access only, opens an existing file and, for a link, the link itself rather
+        // than its target; a failure throws the Win32 error captured before the handle is disposed.
         var h = CreateFileW(path, access, 1, 0, 3, 0x00200000, 0);
         if (h.IsInvalid)
         {
