@@ -36,8 +36,7 @@ sealed class LockerSession : ILockerSession
             }
             else
             {
-                var info = new FileInfo(VaultPath);
-                if (info.Length > 64L * 1024 * 1024) throw new LockerException("The vault file is invalid. Restore an encrypted recovery backup.");
+                if (new FileInfo(VaultPath).Length > 64L * 1024 * 1024) throw new LockerException("The vault file is invalid. Restore an encrypted recovery backup.");
                 var envelope = System.Text.Json.JsonSerializer.Deserialize<VaultEnvelope>(File.ReadAllBytes(VaultPath), LockerStore.Json) ?? throw new System.Text.Json.JsonException();
                 ValidateEnvelope(envelope);
                 salt = Convert.FromBase64String(envelope.Salt);
@@ -126,8 +125,7 @@ sealed class LockerSession : ILockerSession
             {
                 var target = ValidateTarget(movedPath ?? entry.Path, forRestore: true);
                 using var handle = NativeFileSecurity.Open(target, write: true);
-                var currentIdentity = NativeFileSecurity.GetIdentity(handle);
-                CheckIdentity(entry, currentIdentity);
+                CheckIdentity(entry, NativeFileSecurity.GetIdentity(handle));
                 var currentDacl = NativeFileSecurity.GetDacl(handle);
                 if (currentDacl != entry.LockedDacl && !MatchesRestoredDacl(currentDacl, entry.OriginalDacl)) throw new LockerException("Permissions were changed by another application or administrator. Free EXE Lock will not overwrite them. Your recovery record is retained.");
                 if (MatchesRestoredDacl(currentDacl, entry.OriginalDacl))
